@@ -79,7 +79,7 @@ namespace Voxels.TowerDefense
 			if (pos.valid) transform.position = pos.wPos;
 		}
 
-		internal static void SetDecal() => bloodDecal = bloodDecal ?? new SpriteStamp();
+		internal static void SetDecal() => bloodDecal = new SpriteStamp();
 	}
 
 	public class Ragdoller : MonoBehaviour

@@ -16,7 +16,7 @@ namespace UnityEngine
 		internal static readonly List<Object> live = new List<Object>();
 		internal static readonly List<Object> doomed = new List<Object>();
 		internal bool destroyed;
-		public string name;
+		public virtual string name { get; set; }
 		public HideFlags hideFlags;
 
 		public Object() { live.Add(this); }
@@ -81,6 +81,7 @@ namespace UnityEngine
 	public class Component : Object
 	{
 		public GameObject gameObject { get; internal set; }
+		public override string name { get => gameObject.name; set => gameObject.name = value; }
 		public Transform transform => gameObject.transform;
 		public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
 
