@@ -61,7 +61,7 @@ static class Program
 		}
 		BloodGorePlugin.DismemberChance.Value = 0.45f;
 		var c = Spawn(1f, 1f, 1f);
-		c.GetComponent<Ragdoller>().Smash(new Collision { contacts = new[] { new ContactPoint { point = new Vector3(1.2f, 0.1f, 1f), normal = Vector3.up } } });
+		c.GetComponent<Ragdoller>().Smash(new Collision { contacts = new[] { new ContactPoint { point = new Vector3(1.2f, 0.4f, 1f), normal = Vector3.up } } });
 		Show("Ragdoller.Smash: an explosion at the contact point, newest drop from " + Newest());
 		c.GetComponent<Ragdoller>().Smash(new Collision { contacts = new ContactPoint[0] });
 		Show("Ragdoller.Smash with no contact: an explosion at the chest, newest drop from " + Newest());
@@ -101,7 +101,7 @@ static class Program
 		{
 			var sr = slick.GetComponent<SpriteRenderer>();
 			Console.WriteLine($"  a slick under {slick.transform.parent.name} (scale 2): world size {slick.transform.lossyScale.x:F2}, "
-				+ $"turned {slick.transform.rotation.y:F3}, colour {sr.color}");
+				+ $"its side towards {slick.transform.rotation * new Vector3(1f, 0f, 0f)}, colour {sr.color}");
 			Play(10f);
 		}
 		int before = Slicks();
@@ -181,7 +181,7 @@ static class Program
 		File.Move(png + ".bak", png);
 	}
 
-	static Agent Spawn(float x, float z, float health, float y = 0f)
+	static Agent Spawn(float x, float z, float health, float y = 0.3f)
 	{
 		var agent = Level.Spawn(island, new Vector3(x, y, z));
 		agent.health = health;

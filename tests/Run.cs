@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using BloodGore;
+using HarmonyLib;
 using UnityEngine;
 using Voxels.TowerDefense;
 using Xunit;
@@ -39,11 +40,21 @@ namespace BloodGore.Tests
 			return island;
 		}
 
+		public static Agent Agent(float x, float z, float health, float y = 0.3f)
+		{
+			var agent = Voxels.TowerDefense.Level.Spawn(island, new Vector3(x, y, z));
+			agent.health = health;
+			return agent;
+		}
+
 		public static void Play(float seconds)
 		{
 			for (float t = 0f; t < seconds; t += 1f / 60f) Host.Frame(1f / 60f);
 		}
 
+		/// <summary>The count of one of GoreFX's lists: fountains or paintQueue.</summary>
+		public static int CountOf(string field) => Traverse.Create(GoreFX.Instance).Field(field).Property("Count").GetValue<int>();
+		public static int Slicks => Resources.FindObjectsOfTypeAll<WaterBlood>().Length;
 		public static ParticleSystem Drops => Resources.FindObjectsOfTypeAll<ParticleSystem>().First(p => p.name == "BloodGore_Drops");
 		public static ParticleSystem Gibs => Resources.FindObjectsOfTypeAll<ParticleSystem>().First(p => p.name == "BloodGore_Gibs");
 	}

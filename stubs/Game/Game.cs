@@ -152,7 +152,7 @@ namespace Voxels.TowerDefense
 	{
 		/// <summary>
 		/// What the game has ready once a level is loaded: its particle material, its blood decal, the
-		/// settings, and an island whose ground top is at y = 0 for x and z in -2..2, with the sea around.
+		/// settings, and an island whose ground top is at y = 0.3 for x and z in -2..2, with the sea around.
 		/// </summary>
 		public static Island Load()
 		{
@@ -163,10 +163,10 @@ namespace Voxels.TowerDefense
 			var island = new Island
 			{
 				runContainer = new GameObject("RunContainer").transform,
-				navMesh = new NavMesh { area = new Rect(-2f, -2f, 4f, 4f) },
+				navMesh = new NavMesh { area = new Rect(-2f, -2f, 4f, 4f), height = 0.3f },
 				ground = new GameObject("Ground").AddComponent<Collider>(),
 			};
-			island.ground.bounds = new Bounds(new Vector3(0f, -1f, 0f), new Vector3(4f, 2f, 4f));
+			island.ground.bounds = new Bounds(new Vector3(0f, -0.85f, 0f), new Vector3(4f, 2.3f, 4f));
 			island.faction = new Faction { island = island };
 			return island;
 		}
