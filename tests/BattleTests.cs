@@ -7,13 +7,6 @@ namespace BloodGore.Tests
 {
 	public class BattleTests
 	{
-		static ParticleSystem.Particle[] Live(ParticleSystem ps)
-		{
-			var all = new ParticleSystem.Particle[ps.particleCount];
-			ps.GetParticles(all);
-			return all;
-		}
-
 		[Fact]
 		public void HitSpurtsByItsStrengthFromTheChestAndIgnoredAttacksGiveNothing()
 		{
@@ -23,7 +16,7 @@ namespace BloodGore.Tests
 			Assert.Equal(33, Run.Drops.particleCount);
 			agent.DealDamage(new Attack { damage = 0.2f, pos = agent.chestPos + new Vector3(0.6f, 0f, 0f) });
 			Assert.Equal(55, Run.Drops.particleCount);
-			Assert.All(Live(Run.Drops).Skip(33), p => Assert.True((p.position - agent.chestPos).magnitude < 0.03f));
+			Assert.All(Run.Live(Run.Drops).Skip(33), p => Assert.True((p.position - agent.chestPos).magnitude < 0.03f));
 			agent.DealDamage(new Attack { damage = 1f, ignore = true });
 			Assert.Equal(55, Run.Drops.particleCount);
 		}
@@ -62,7 +55,7 @@ namespace BloodGore.Tests
 				int gibs = Run.Gibs.particleCount, fountains = Run.CountOf("fountains");
 				Run.Agent(0f, 0f, 0.1f).DealDamage(new Attack { damage = 0.5f });
 				Assert.Equal(fountains + 1, Run.CountOf("fountains"));
-				var added = Live(Run.Gibs).Skip(gibs).ToArray();
+				var added = Run.Live(Run.Gibs).Skip(gibs).ToArray();
 				if (added.Length == 2)
 				{
 					decapitated = true;
@@ -87,7 +80,7 @@ namespace BloodGore.Tests
 			Run.Drops.Clear();
 			Run.Gibs.Clear();
 			while (Run.Drops.particleCount == 0) Run.Play(1f / 60f);
-			Assert.Equal(agent.chestPos + Vector3.up * 0.06f, Live(Run.Drops).Last().position);
+			Assert.Equal(agent.chestPos + Vector3.up * 0.06f, Run.Live(Run.Drops).Last().position);
 			Run.Play(1f);
 			Assert.Equal(0, Run.CountOf("fountains"));
 		}
@@ -100,10 +93,10 @@ namespace BloodGore.Tests
 			var point = new Vector3(0.5f, 1f, 0.5f);
 			agent.GetComponent<Ragdoller>().Smash(new Collision { contacts = new[] { new ContactPoint { point = point, normal = Vector3.up } } });
 			Assert.Equal(105, Run.Drops.particleCount);
-			Assert.All(Live(Run.Drops), p => Assert.True((p.position - point).magnitude < 0.03f));
+			Assert.All(Run.Live(Run.Drops), p => Assert.True((p.position - point).magnitude < 0.03f));
 			Run.Drops.Clear();
 			agent.GetComponent<Ragdoller>().Smash(new Collision { contacts = new ContactPoint[0] });
-			Assert.All(Live(Run.Drops), p => Assert.True((p.position - agent.chestPos).magnitude < 0.03f));
+			Assert.All(Run.Live(Run.Drops), p => Assert.True((p.position - agent.chestPos).magnitude < 0.03f));
 		}
 
 		[Fact]

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using BloodGore;
 using HarmonyLib;
+using SpriteMagic;
 using UnityEngine;
 using Voxels.TowerDefense;
 using Xunit;
@@ -35,6 +36,9 @@ namespace BloodGore.Tests
 			Plugin.Config.Reload();
 			if (island != null) Object.Destroy(island.runContainer.gameObject);
 			Play(0.05f);
+			WaterBlood.ClearAll();
+			foreach (var ps in Resources.FindObjectsOfTypeAll<ParticleSystem>()) ps.Clear();
+			Random.InitState(1);
 			island = Voxels.TowerDefense.Level.Load();
 			Profile.userSettings.showBlood = true;
 			return island;
@@ -55,6 +59,15 @@ namespace BloodGore.Tests
 		/// <summary>The count of one of GoreFX's lists: fountains or paintQueue.</summary>
 		public static int CountOf(string field) => Traverse.Create(GoreFX.Instance).Field(field).Property("Count").GetValue<int>();
 		public static int Slicks => Resources.FindObjectsOfTypeAll<WaterBlood>().Length;
+		public static SpriteStamp Decal => (SpriteStamp)AccessTools.Field(typeof(Death), "bloodDecal").GetValue(null);
+
+		public static ParticleSystem.Particle[] Live(ParticleSystem ps)
+		{
+			var all = new ParticleSystem.Particle[ps.particleCount];
+			ps.GetParticles(all);
+			return all;
+		}
+
 		public static ParticleSystem Drops => Resources.FindObjectsOfTypeAll<ParticleSystem>().First(p => p.name == "BloodGore_Drops");
 		public static ParticleSystem Gibs => Resources.FindObjectsOfTypeAll<ParticleSystem>().First(p => p.name == "BloodGore_Gibs");
 	}
