@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using BloodGore;
 using HarmonyLib;
+using RTM.UISystem;
 using SpriteMagic;
 using UnityEngine;
 using Voxels.TowerDefense;
@@ -29,13 +30,15 @@ namespace BloodGore.Tests
 			FirstConfig = File.ReadAllText(ConfigPath);
 		}
 
-		/// <summary>Ends the last test's run, which clears its blood, and loads a new level.</summary>
+		/// <summary>Ends the last test's run, which clears its blood, closes its menus and loads a new level.</summary>
 		public static Island Level()
 		{
 			File.Delete(ConfigPath);
 			Plugin.Config.Reload();
 			if (island != null) Object.Destroy(island.runContainer.gameObject);
-			Play(0.05f);
+			foreach (var menu in Resources.FindObjectsOfTypeAll<UIMenu>()) Object.Destroy(menu.gameObject);
+			// MenuLogo sees the menus gone at its next poll, 0.4 s on, and fades the logo out.
+			Play(0.85f);
 			WaterBlood.ClearAll();
 			foreach (var ps in Resources.FindObjectsOfTypeAll<ParticleSystem>()) ps.Clear();
 			Random.InitState(1);
