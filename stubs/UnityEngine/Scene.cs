@@ -61,7 +61,7 @@ namespace UnityEngine
 		public T AddComponent<T>() where T : Component, new()
 		{
 			var c = new T { gameObject = this };
-			if (c is Transform && transform != null) { components.Remove(transform); transform = c as Transform; }
+			if (c is Transform && transform != null) { transform.Kill(); transform = c as Transform; }
 			components.Add(c);
 			if (c is ParticleSystem) AddComponent<ParticleSystemRenderer>();
 			(c as MonoBehaviour)?.Send("Awake");
