@@ -67,7 +67,7 @@ static class Program
 		Show("Ragdoller.Smash with no contact: an explosion at the chest, newest drop from " + Newest());
 		Drops.Clear();
 		Play(1f / 60f);
-		Show("the drops cleared and one frame on: splatter from the gibs in flight");
+		Show("the drops cleared and one frame on: splatter from the gibs in flight, and the fountains");
 		Play(1.5f);
 		Show("1.5 s later");
 
