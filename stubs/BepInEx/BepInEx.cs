@@ -65,7 +65,7 @@ namespace BepInEx.Configuration
 		public ConfigFile(string configPath)
 		{
 			ConfigFilePath = configPath;
-			Reload();
+			Read();
 		}
 
 		public string ConfigFilePath { get; }
@@ -78,11 +78,19 @@ namespace BepInEx.Configuration
 			var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
 			entries.Add(entry);
 			Load(entry);
+			Save();
 			return entry;
 		}
 
 		/// <summary>Reads the file again, as the game's next start would.</summary>
 		public void Reload()
+		{
+			Read();
+			foreach (var entry in entries) Load(entry);
+			Save();
+		}
+
+		void Read()
 		{
 			saved = new Dictionary<string, string>();
 			string section = "";
@@ -93,7 +101,6 @@ namespace BepInEx.Configuration
 					if (line.StartsWith("[")) section = line.Trim('[', ']');
 					else if (eq > 0 && !line.StartsWith("#")) saved[section + "." + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
 				}
-			foreach (var entry in entries) Load(entry);
 		}
 
 		void Load(ConfigEntryBase entry)
@@ -101,7 +108,7 @@ namespace BepInEx.Configuration
 			object value = entry.DefaultValue;
 			if (saved.TryGetValue(entry.Section + "." + entry.Key, out var text))
 				try { value = Parse(text, entry.SettingType); } catch { }
-			entry.Set(value);
+			entry.Set(value, false);
 		}
 
 		internal void Save()
@@ -165,11 +172,11 @@ namespace BepInEx.Configuration
 		public ConfigDescription Description { get; }
 		public object BoxedValue { get; private set; }
 
-		/// <summary>Keeps the value within its range and saves the file.</summary>
-		internal void Set(object value)
+		/// <summary>Keeps the value within its range and saves the file, unless the file is being read.</summary>
+		internal void Set(object value, bool save = true)
 		{
 			BoxedValue = Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
-			file.Save();
+			if (save) file.Save();
 		}
 	}
 
