@@ -150,12 +150,16 @@ namespace Voxels.TowerDefense
 
 	public static class Level
 	{
+		static Island current;
+
 		/// <summary>
 		/// What the game has ready once a level is loaded: its particle material, its blood decal, the
 		/// settings, and an island whose ground top is at y = 0.3 for x and z in -2..2, with the sea around.
+		/// The last level's ground goes with it.
 		/// </summary>
 		public static Island Load()
 		{
+			if (current != null) Object.Destroy(current.ground.gameObject);
 			if (!Resources.FindObjectsOfTypeAll<Material>().Any(m => m.name == "SquareParticle"))
 				new Material(Shader.Find("Particles/Unlit")) { name = "SquareParticle" };
 			Death.SetDecal();
@@ -168,7 +172,7 @@ namespace Voxels.TowerDefense
 			};
 			island.ground.bounds = new Bounds(new Vector3(0f, -0.85f, 0f), new Vector3(4f, 2.3f, 4f));
 			island.faction = new Faction { island = island };
-			return island;
+			return current = island;
 		}
 
 		/// <summary>An agent of the island's faction, in its run container.</summary>
