@@ -183,6 +183,8 @@ namespace UnityEngine
 			Call("Update");
 			foreach (var ps in Object.live.OfType<ParticleSystem>().ToArray()) ps.Step(dt);
 			Call("LateUpdate");
+			Event.current.type = EventType.Layout;
+			Call("OnGUI");
 			GUI.drawn.Clear();
 			Event.current.type = EventType.Repaint;
 			Call("OnGUI");
