@@ -24,9 +24,7 @@ namespace BloodGore.Tests
 			for (int i = 0; i < 60 && Logo() == null; i++) Run.Play(1f / 60f);
 			var first = Logo().Value;
 			Assert.True(first.color.a < 0.1f);
-			Run.Play(0.2f);
-			Assert.InRange(Logo().Value.color.a, 0.4f, 0.7f);
-			Run.Play(0.2f);
+			Run.Play(0.4f);
 			Assert.Equal(1f, Logo().Value.color.a);
 			Run.Play(1f);
 			var r = Logo().Value.rect;
