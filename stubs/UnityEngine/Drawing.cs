@@ -159,8 +159,3 @@ namespace UnityEngine
 		public static void Label(Rect position, string text, GUIStyle style) => drawn.Add(new Drawn { rect = position, color = style.normal.textColor, text = text });
 	}
 }
-
-namespace UnityEngine.Rendering
-{
-	public enum RenderQueue { Geometry = 2000, Transparent = 3000 }
-}
