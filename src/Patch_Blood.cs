@@ -120,7 +120,7 @@ namespace BloodGore
 				// Dans l'eau : une nappe de sang à la surface.
 				if (c.y < 0.12f && BloodGorePlugin.WaterBlood.Value)
 				{
-					WaterBlood.Spill(new Vector3(c.x, -0.105f, c.z)
+					WaterBlood.Spill(new Vector3(c.x, GoreFX.WaterLevel, c.z)
 						+ new Vector3(Random.Range(-0.15f, 0.15f), 0, Random.Range(-0.15f, 0.15f)),
 						2f, fx.Container);
 				}
@@ -180,7 +180,7 @@ namespace BloodGore
 				// agents spill blood.
 				if (!dead && __instance.navPos.valid) return;
 				fx.TrackIsland(__instance);
-				Vector3 c = new Vector3(pos.x, -0.105f, pos.z);
+				Vector3 c = new Vector3(pos.x, GoreFX.WaterLevel, pos.z);
 				WaterBlood.Spill(c, 3.5f, fx.Container);
 				// A fresh slick starts at size 0.05, so its merge radius is 0.0825. Offsets up to
 				// 0.25 may therefore merge into it or make new slicks.
