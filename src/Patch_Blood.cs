@@ -100,7 +100,7 @@ namespace BloodGore
 	/// Mort (Death.Die) : petit jet vers le haut et éclaboussure au sol ; dans l'eau,
 	/// une nappe de sang à la surface.
 	/// </summary>
-	[HarmonyPatch(typeof(Death), "Die", new System.Type[] { typeof(Voxels.TowerDefense.NavPos) })]
+	[HarmonyPatch(typeof(Death), "Die", new System.Type[] { typeof(NavPos) })]
 	internal static class Patch_DeathDie
 	{
 		private static void Prefix(Death __instance)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using BepInEx;
@@ -15,7 +16,7 @@ namespace BloodGore
     {
         public const string Guid = "fr.zenvevia.badnorth.bloodgore";
 
-        internal static BepInEx.Logging.ManualLogSource Log;
+        internal static ManualLogSource Log;
         internal static string ModDir;
 
         // — Configuration —
@@ -396,7 +397,7 @@ namespace BloodGore
 
         // -------- fontaines --------
         struct Fountain { public Agent agent; public Vector3 pos, dir; public float until, acc, rate; }
-        readonly System.Collections.Generic.List<Fountain> fountains = new System.Collections.Generic.List<Fountain>();
+        readonly List<Fountain> fountains = new List<Fountain>();
         void UpdateFountains()
         {
             if (fountains.Count == 0) return;
@@ -486,9 +487,9 @@ namespace BloodGore
         }
 
         // peinture du terrain + décals ronds
-        readonly System.Collections.Generic.Queue<PaintReq> paintQueue = new System.Collections.Generic.Queue<PaintReq>();
+        readonly Queue<PaintReq> paintQueue = new Queue<PaintReq>();
         struct PaintReq { public Vector3 pos; public float size; public bool decal; }
-        static readonly System.Reflection.FieldInfo bloodDecalField = AccessTools.Field(typeof(Death), "bloodDecal");
+        static readonly FieldInfo bloodDecalField = AccessTools.Field(typeof(Death), "bloodDecal");
 
         void FlushPaint()
         {
@@ -521,7 +522,7 @@ namespace BloodGore
                             roundDecal.Stamp(np, UnityEngine.Random.Range(0.6f, 1.4f) * r.size * 2.2f);
                     }
                 }
-                catch (System.Exception e) { BloodGorePlugin.Log.LogDebug("Peinture : " + e.Message); paintQueue.Clear(); return; }
+                catch (Exception e) { BloodGorePlugin.Log.LogDebug("Peinture : " + e.Message); paintQueue.Clear(); return; }
             }
         }
 
@@ -551,7 +552,7 @@ namespace BloodGore
     public class DropCollision : MonoBehaviour
     {
         internal ParticleSystem ps;
-        readonly System.Collections.Generic.List<ParticleCollisionEvent> events = new System.Collections.Generic.List<ParticleCollisionEvent>();
+        readonly List<ParticleCollisionEvent> events = new List<ParticleCollisionEvent>();
         int frame;
         int budget;
         void OnParticleCollision(GameObject other)
