@@ -447,7 +447,7 @@ namespace BloodGore
             n = ps.GetParticles(buffer);
             bool modified = false;
             bool bw = BloodGorePlugin.WaterBlood.Value;
-            int splorts = 0;
+            int splatters = 0;
             var p = new ParticleSystem.EmitParams();
             for (int i = 0; i < n; i++)
             {
@@ -463,7 +463,7 @@ namespace BloodGore
                     buffer[i].remainingLifetime = -1f;
                     modified = true;
                 }
-                else if (isGib && splorts < 40)
+                else if (isGib && splatters < 40)
                 {
                     // les éclats de chair lâchent un peu de sang en rebondissant
                     Vector3 v = buffer[i].velocity;
@@ -471,7 +471,7 @@ namespace BloodGore
                     // are capped at 40 per frame across all gibs.
                     if (v.sqrMagnitude > 0.5f && UnityEngine.Random.value < 0.45f)
                     {
-                        splorts++;
+                        splatters++;
                         p.position = pos;
                         p.velocity = v * 0.15f + UnityEngine.Random.insideUnitSphere * 0.2f;
                         p.startSize = UnityEngine.Random.Range(0.012f, 0.028f);
