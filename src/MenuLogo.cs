@@ -60,7 +60,7 @@ namespace BloodGore
 		}
 
 		// ---- Conteneur du logo de l'écran titre (champ privé du jeu).
-		private static readonly FieldInfo titleLogo = AccessTools.Field(typeof(AccountLoader), "logoContainer");
+		private static readonly FieldInfo logoContainerField = AccessTools.Field(typeof(AccountLoader), "logoContainer");
 
 		private void Update()
 		{
@@ -94,7 +94,7 @@ namespace BloodGore
 		/// </summary>
 		private void FindLogo()
 		{
-			if (this.logo == null && titleLogo != null) this.logo = titleLogo.GetValue(this.title) as RectTransform;
+			if (this.logo == null && logoContainerField != null) this.logo = logoContainerField.GetValue(this.title) as RectTransform;
 			this.logoScreen = new Rect(0, 0, 0, 0);
 			if (this.logo == null) return;
 			Vector3[] c = new Vector3[4];
