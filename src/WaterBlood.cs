@@ -70,22 +70,22 @@ namespace BloodGore
 			// The 90° X rotation lays the sprite flat on the water.
 			go.transform.rotation = Quaternion.Euler(90f, Random.Range(0f, 360f), 0f);
 
-			WaterBlood w2 = go.AddComponent<WaterBlood>();
-			w2.sr = go.AddComponent<SpriteRenderer>();
-			w2.sr.sprite = sprites[Random.Range(0, sprites.Length)];
-			if (material != null) w2.sr.sharedMaterial = material;
-			w2.sr.sortingOrder = 40;
-			w2.born = Time.time;
-			w2.seed = Random.value * 10f;
-			w2.spin = Random.Range(-4f, 4f);
+			WaterBlood slick = go.AddComponent<WaterBlood>();
+			slick.sr = go.AddComponent<SpriteRenderer>();
+			slick.sr.sprite = sprites[Random.Range(0, sprites.Length)];
+			if (material != null) slick.sr.sharedMaterial = material;
+			slick.sr.sortingOrder = 40;
+			slick.born = Time.time;
+			slick.seed = Random.value * 10f;
+			slick.spin = Random.Range(-4f, 4f);
 			// Le voile éclot d'un point puis s'étale.
-			w2.size = 0.05f;
-			w2.strength = 0f;
-			w2.targetSize = 0f;
-			w2.Feed(amount);
+			slick.size = 0.05f;
+			slick.strength = 0f;
+			slick.targetSize = 0f;
+			slick.Feed(amount);
 			// Apply runs now so the first rendered frame already has scale and colour.
-			w2.Apply();
-			live.Add(w2);
+			slick.Apply();
+			live.Add(slick);
 		}
 
 		public static void ClearAll()
