@@ -114,11 +114,11 @@ namespace BloodGore
 
 		private void OnGUI()
 		{
+			if (Event.current.type != EventType.Repaint) return;
 			bool want = (this.onTitle || this.onMain) && BloodGorePlugin.MenuLogo.Value;
-			if (Event.current.type == EventType.Repaint) this.alpha = Mathf.MoveTowards(this.alpha, want ? 1f : 0f, Time.unscaledDeltaTime * 2.5f);
-			// The fade lasts about 0.4 s, as OnGUI runs for several events a frame but the alpha
-			// and the drawing only move on Repaint.
-			if (this.alpha <= 0f || Event.current.type != EventType.Repaint) return;
+			this.alpha = Mathf.MoveTowards(this.alpha, want ? 1f : 0f, Time.unscaledDeltaTime * 2.5f);
+			// The fade lasts about 0.4 s. Drawing happens only on Repaint.
+			if (this.alpha <= 0f) return;
 			Texture2D t = Tex();
 			if (t == null) return;
 
